@@ -180,7 +180,7 @@ namespace SelmeNia
             }
 
             // Removes every Harmony patch registered under that id, not just the cart ones.
-            Harmony.UnpatchID("samplecartdev.CartSpeedSync");
+            new Harmony("com.Revival.selmenia").UnpatchAll("samplecartdev.CartSpeedSync");
             Plugin.Log.LogWarning(
                 "[compat] CartSpeedSync is not supported and has been switched off: it speeds up your copy " +
                 "of a cart past the host's, which makes held carts drift and fling loot. NetworkingRefreshed " +
