@@ -142,25 +142,19 @@ namespace Photon.Pun
             return true;
         }
 
-        // The local player's copy runs at once; the others' copies wait in their queues.
+        // The others' copies are queued first, then the local player's copy runs at once.
         internal static void Rpc(PhotonView view, string method, RpcTarget target, object[] args)
         {
-            if (!InRoom)
+            bool local = !InRoom || target == RpcTarget.All || target == RpcTarget.MasterClient && IsMasterClient;
+            foreach (var p in InRoom ? room.players : new List<Player>())
             {
-                view.Invoke(method, args, new PhotonMessageInfo(LocalPlayer, ServerTimestamp, view));
-                return;
+                if (p == LocalPlayer || target == RpcTarget.MasterClient && p != MasterClient) continue;
+                p.inbox.Enqueue(new EventData
+                {
+                    Code = RpcCode, CustomData = new object[] { view.ViewID, method, args, ServerTimestamp }, Sender = LocalPlayer.ActorNumber,
+                });
             }
-            foreach (var p in room.players.ToArray())
-            {
-                if (target == RpcTarget.Others && p == LocalPlayer || target == RpcTarget.MasterClient && p != MasterClient) continue;
-                if (p == LocalPlayer)
-                    view.Invoke(method, args, new PhotonMessageInfo(LocalPlayer, ServerTimestamp, view));
-                else
-                    p.inbox.Enqueue(new EventData
-                    {
-                        Code = RpcCode, CustomData = new object[] { view.ViewID, method, args, ServerTimestamp }, Sender = LocalPlayer.ActorNumber,
-                    });
-            }
+            if (local) view.Invoke(method, args, new PhotonMessageInfo(LocalPlayer, ServerTimestamp, view));
         }
 
         internal static void Dispatch()
