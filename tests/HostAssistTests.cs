@@ -71,6 +71,7 @@ namespace SelmeNia.Tests
         {
             Room();
             var crate = Prop("crate", Vector3.zero);
+            var detector = crate.gameObject.AddComponent<PhysGrabObjectImpactDetector>();
             var solid = crate.GetComponent<Collider>();
             var holderBody = grabbers[client].GetComponent<Collider>();
             grabbers[client].Grab(crate);
@@ -85,6 +86,8 @@ namespace SelmeNia.Tests
             crate.rb.velocity = Vector3.zero;
             EngineLoop.Run(0.1f);
             Assert.True(crate.rb.velocity.x > 2f);
+            // The impact detector scores against the command it was told.
+            Assert.Equal(crate.rb.velocity, Field<Vector3>(detector, "previousVelocityRaw"));
             Assert.True(Physics.GetIgnoreCollision(solid, holderBody));
             Assert.True(Physics.GetIgnoreCollision(solid, grabbers[client].playerAvatar.playerPhysPusher.GetComponent<Collider>()));
 

@@ -34,7 +34,7 @@ namespace SelmeNia.Tests
 
             // Released and still in its tail: the host's pose applies, our motion stays.
             grabbers[client].Release();
-            EngineLoop.Frame();
+            EngineLoop.Run(0.05f);
             HostRead(held.GetComponent<PhotonTransformView>(), hostPos, hostVel, sleeping: true);
             Assert.Equal(hostPos, held.rb.position);
             Assert.Equal(new Vector3(1f, 0f, 0f), held.rb.velocity);

@@ -14,10 +14,13 @@ namespace SelmeNia.Tests
             Room();
             var held = GunShotTests.Gun(Vector3.zero, 1, 0f);
             var loose = GunShotTests.Gun(new Vector3(5f, 0f, 0f), 1, 0f);
+            grabbers[client].Grab(loose.GetComponent<PhysGrabObject>());
+            EngineLoop.Run(0.1f);
             grabbers[client].Grab(held.GetComponent<PhysGrabObject>());
             EngineLoop.Run(0.1f);
             Assert.Same(held.GetComponent<Rigidbody>(), SimManager.HeldWeaponBody(held));
             Assert.Null(SimManager.HeldWeaponBody(loose));
+            SetField(loose, "aimTarget", Vector3.zero);
             foreach (var gun in new[] { held, loose }) gun.ShootRPC(default);
             EngineLoop.Run(0.6f);
             Assert.Equal(ItemGun.State.Idle, Field<ItemGun.State>(held, "stateCurrent"));
@@ -49,7 +52,7 @@ namespace SelmeNia.Tests
             melee.ScrollRotateLogic(1f);
             Assert.Equal(1, Field<int>(melee, "swingDirection"));
             Assert.Equal(camera.right, Field<Vector3>(melee, "swingRight"));
-            EngineLoop.Frame();
+            EngineLoop.Run(0.05f);
             Assert.Equal(camera.right * 20f, melee.GetComponent<Rigidbody>().angularVelocity);
             melee.ScrollRotateLogic(-1f);
             Assert.Equal(-1, Field<int>(melee, "swingDirection"));
