@@ -64,6 +64,18 @@ namespace SelmeNia.Tests
             flags = Deliver(host, 188).Select(e => (byte)((object[])e.CustomData)[6]).ToList();
             Assert.Equal(HostAssist.Abort, flags.Last());
             Assert.Single(flags, f => f == HostAssist.Abort);
+
+            // Still moving when the tail runs out.
+            Play(client);
+            grabbers[other].Release();
+            grabbers[client].Grab(crate);
+            EngineLoop.Run(0.1f);
+            crate.rb.velocity = new Vector3(1f, 0f, 0f);
+            grabbers[client].Release();
+            EngineLoop.Run(HostAssist.Tail + 0.1f);
+            flags = Deliver(host, 188).Select(e => (byte)((object[])e.CustomData)[6]).ToList();
+            Assert.Equal(HostAssist.Abort, flags.Last());
+            Assert.True(flags.Count(f => f == HostAssist.Released) > 60);
         }
 
         [Fact]
