@@ -103,7 +103,6 @@ namespace BepInEx.Configuration
         private readonly List<(string section, string key, string description, Func<string> value)> entries =
             new List<(string, string, string, Func<string>)>();
         private readonly Dictionary<string, string> stored = new Dictionary<string, string>();
-        public string ConfigFilePath => path;
 
         public ConfigFile(string configPath, bool saveOnInit)
         {

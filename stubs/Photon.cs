@@ -54,8 +54,6 @@ namespace Photon.Realtime
             foreach (var kv in props) CustomProperties[kv.Key] = kv.Value;
             return true;
         }
-
-        public override string ToString() => "actor " + ActorNumber;
     }
 
     public class Room
@@ -204,7 +202,6 @@ namespace Photon.Pun
 
         public void SendNext(object obj) => data.Add(obj);
         public object ReceiveNext() => data[read++];
-        public object[] ToArray() => data.ToArray();
     }
 
     public class PhotonView : MonoBehaviour

@@ -391,7 +391,7 @@ namespace UnityEngine
             set => localRotation = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
         }
 
-        public Transform parent { get => parentTransform; set => SetParent(value); }
+        public Transform parent => parentTransform;
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
 
@@ -459,7 +459,6 @@ namespace UnityEngine
     {
         public readonly Collider collider;
         public Collision(Collider collider) { this.collider = collider; }
-        public GameObject gameObject => collider.gameObject;
     }
 
     public class Camera : Behaviour { }
