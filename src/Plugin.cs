@@ -31,7 +31,7 @@ namespace SelmeNia
             VerboseLogging = Config.Bind("General", "VerboseLogging", false,
                 "Log what the plug-in does in detail (followed objects, shots, destroyed objects, upgrades).");
             InstantCartHandle = Config.Bind("General", "InstantCartHandle", true,
-                "Carts answer their handle at once; removes other plug-ins' cart-handle skips that stop this.");
+                "Instant Cart Handle: removes another plug-in's cart-handle skip that keeps it from working.");
             SimulateHinges = Config.Bind("General", "SimulateHinges", true,
                 "Doors you push or open swing on your side at once instead of waiting for the host.");
             DisconnectTimeout = Config.Bind("Photon", "DisconnectTimeout", 30,
