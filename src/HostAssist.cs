@@ -498,9 +498,9 @@ namespace SelmeNia
                     e.count = 0;
                     e.hasStamp = false;
                 }
-                // releasedAt is set only on the first released observation, so the 5 s timeout in
-                // Follow1 counts from then.
-                if ((flags & Released) != 0 && !e.released)
+                // releasedAt is set only on the first released or final observation, so the 5 s
+                // timeout in Follow1 counts from then.
+                if ((flags & (Released | Final)) != 0 && !e.released)
                 {
                     e.released = true;
                     e.releasedAt = Time.unscaledTime;

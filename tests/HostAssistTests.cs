@@ -116,6 +116,13 @@ namespace SelmeNia.Tests
             Assert.Equal(final, crate.rb.position);
             Assert.True(crate.rb.IsSleeping());
             Assert.False(Physics.GetIgnoreCollision(solid, holderBody));
+
+            // A final pose whose release was lost on the way lands all the same.
+            Play(client);
+            Observe(crate, final + Vector3.right, HostAssist.Final);
+            Deliver(host, 188);
+            EngineLoop.Run(1.2f);
+            Assert.Equal(final + Vector3.right, crate.rb.position);
         }
 
         [Fact]
