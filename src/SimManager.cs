@@ -173,7 +173,12 @@ namespace SelmeNia
 
             foreach (var st in states.Values)
             {
-                if (st.isHinge) continue;
+                if (st.isHinge)
+                {
+                    // A door is not streamed; letting go of it only ends the hold.
+                    st.localGrab = st.pgo == held;
+                    continue;
+                }
                 if (st.localGrab && st.pgo != held)
                 {
                     st.localGrab = false;

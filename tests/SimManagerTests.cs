@@ -81,6 +81,15 @@ namespace SelmeNia.Tests
             Assert.Equal(1, Logged("the host closed it — as we predicted"));
             HostRead(view, Vector3.zero, Vector3.zero);
             Assert.Equal(Vector3.zero, rb.velocity);
+
+            // A door we held and let go takes the host's pose again when pushed.
+            grabbers[client].Grab(door.GetComponent<PhysGrabObject>());
+            EngineLoop.Run(0.1f);
+            grabbers[client].Release();
+            EngineLoop.Run(0.1f);
+            Call(door, "OnCollisionStay", new Collision(grabbers[client].GetComponent<Collider>()));
+            HostRead(view, hostPos, Vector3.zero);
+            Assert.Equal(hostPos, rb.position);
         }
 
         private static PhysGrabHinge Door()
