@@ -3,7 +3,7 @@
  * of each object follow that stream. Every two seconds FrameUpdate publishes this player's
  * protocol level in a player property and reads the host's level, which decides whether ClientSend
  * streams anything. On the host, OnEvent keeps one Entry per view id, holding a time-ordered ring
- * of samples and timing estimates. Each physics step Follow1 samples the ring a cushion behind
+ * of samples and timing estimates. Each physics step FollowStep samples the ring a cushion behind
  * real time and sets the rigidbody's velocity toward it, called from the impact-detector hook, the
  * cart-steer hook or the HostTick fallback, with doneAt limiting it to once per fixed time.
  * Entries end by landing on the final pose, by silence, by another grabber or by an abort, and
@@ -108,7 +108,7 @@ namespace SelmeNia
 
         // Impact detection: the host-side detector scores against the commanded (followed) velocity instead of the
         // velocity left over from the previous step.
-        private static HarmonyLib.AccessTools.FieldRef<PhysGrabObjectImpactDetector, Vector3> detPrevVel, detPrevAng, detPrevRaw;
+        private static AccessTools.FieldRef<PhysGrabObjectImpactDetector, Vector3> detPrevVel, detPrevAng, detPrevRaw;
         /// <summary>
         /// The field lookups are attempted only once; after a failure detPrevVel stays null and
         /// DetFields keeps returning false.
@@ -173,7 +173,7 @@ namespace SelmeNia
                 if (e.doneAt != Time.fixedTime)
                 {
                     e.doneAt = Time.fixedTime;
-                    if (!Follow1(e))
+                    if (!FollowStep(e))
                     {
                         RemoveEntry(kv.Key);
                         return;
@@ -427,13 +427,13 @@ namespace SelmeNia
         /// </summary>
         static void OnEvent(EventData ev)
         {
-            if (ev.Code == 190)
+            if (ev.Code == PhysMirror.EventCode)
             {
                 try { PhysMirror.OnEvent(ev); }
                 catch (Exception e) { if (Plugin.VerboseLogging.Value) Plugin.Log.LogWarning("[physmirror] bad event: " + e.Message); }
                 return;
             }
-            if (ev.Code == 189)
+            if (ev.Code == GunShots.EventCode)
             {
                 try { GunShots.OnShotEvent(ev); }
                 catch (Exception e) { if (Plugin.VerboseLogging.Value) Plugin.Log.LogWarning("[shot] bad event: " + e.Message); }
@@ -499,7 +499,7 @@ namespace SelmeNia
                     e.hasStamp = false;
                 }
                 // releasedAt is set only on the first released or final observation, so the 5 s
-                // timeout in Follow1 counts from then.
+                // timeout in FollowStep counts from then.
                 if ((flags & (Released | Final)) != 0 && !e.released)
                 {
                     e.released = true;
@@ -720,7 +720,7 @@ namespace SelmeNia
                     // Fallback step: carts, objects without an active detector, or entries the
                     // detector hook has not stepped within 1.5 fixed steps.
                     e.doneAt = now;
-                    if (!Follow1(e)) dead.Add(kv.Key);
+                    if (!FollowStep(e)) dead.Add(kv.Key);
                 }
             }
             // Removal happens after the loop because the dictionary cannot change during
@@ -740,14 +740,14 @@ namespace SelmeNia
                 if (e.pgo != null && e.pgo.gameObject == cart.gameObject)
                 {
                     e.doneAt = Time.fixedTime;
-                    if (!Follow1(e)) RemoveEntry(kv.Key);
+                    if (!FollowStep(e)) RemoveEntry(kv.Key);
                     return;
                 }
             }
         }
 
         /// <summary>
-        /// Records the cart's velocity before its steering runs; Follow1 uses it as the actual
+        /// Records the cart's velocity before its steering runs; FollowStep uses it as the actual
         /// velocity in the shove test when it was recorded in the same fixed step.
         /// </summary>
         internal static void BeforeCartSteer(PhysGrabCart cart)
@@ -765,7 +765,7 @@ namespace SelmeNia
         }
 
         // One follow step. Returns false when the entry should be dropped.
-        private static bool Follow1(Entry e)
+        private static bool FollowStep(Entry e)
         {
             // Timers use unscaled time, while once-per-step bookkeeping uses fixed time.
             float now = Time.unscaledTime;
@@ -804,7 +804,7 @@ namespace SelmeNia
             if (!StateAt(e, at, out var pos, out var rot, out var vel, out var angVel)) return true;
             Vector3 err = pos - rb.position;
             // More than 4 m of error (16 squared) skips steering for this step.
-            if (err.sqrMagnitude > 16f) return true;
+            if (err.sqrMagnitude > MaxGap * MaxGap) return true;
 
             if (holder != null)
             {
@@ -859,7 +859,7 @@ namespace SelmeNia
             if (e.pgo.playerGrabbing.Count > 0 && GrabberOf(e.pgo, e.actor) == null) return;
             float dist = Vector3.Distance(rb.position, e.final.pos);
             float deg = Quaternion.Angle(rb.rotation, e.final.rot);
-            if (dist > 4f) return;
+            if (dist > MaxGap) return;
 
             rb.position = e.final.pos;
             rb.rotation = e.final.rot;
@@ -950,7 +950,7 @@ namespace SelmeNia
             public int actor;
             public bool hostDriven;
             // Pose ring, oldest first, each sample with the holder's own stamp.
-            public readonly HostAssist.Sample[] buf = new HostAssist.Sample[BufferSize];
+            public readonly Sample[] buf = new Sample[BufferSize];
             public int count;
             public float lastHeard;
             /// <summary>
@@ -968,7 +968,7 @@ namespace SelmeNia
             public bool released;
             public float releasedAt;
             public bool hasFinal;
-            public HostAssist.Sample final;
+            public Sample final;
             public bool finalSleeping;
             public float finalArrived;
             public bool announced;
