@@ -88,7 +88,7 @@ namespace SelmeNia
             return refsOk;
         }
 
-        private static bool Fin(Vector3 v) => !float.IsNaN(v.x) && !float.IsNaN(v.y) && !float.IsNaN(v.z)
+        private static bool Finite(Vector3 v) => !float.IsNaN(v.x) && !float.IsNaN(v.y) && !float.IsNaN(v.z)
             && !float.IsInfinity(v.x) && !float.IsInfinity(v.y) && !float.IsInfinity(v.z);
 
         internal static void OnLocalToggle(ItemToggle toggle, int player)
@@ -524,8 +524,8 @@ namespace SelmeNia
 
             var toggle = gun.GetComponent<ItemToggle>();
             // The trigger puller recorded on the gun must be the same actor that sent the round.
-            var tAv = toggle != null ? SemiFunc.PlayerAvatarGetFromPhotonID(togglePlayer(toggle)) : null;
-            if (tAv == null || tAv.photonView == null || tAv.photonView.OwnerActorNr != r.actor)
+            var puller = toggle != null ? SemiFunc.PlayerAvatarGetFromPhotonID(togglePlayer(toggle)) : null;
+            if (puller == null || puller.photonView == null || puller.photonView.OwnerActorNr != r.actor)
             {
                 return "someone else pulled the trigger";
             }
@@ -586,14 +586,14 @@ namespace SelmeNia
                     var moved = anchorView.transform.TransformPoint(r.local[i]);
                     // The moved point is used only within MaxAnchorShift of the sent end;
                     // otherwise the sent world end stands.
-                    if (Fin(moved) && (moved - point).sqrMagnitude <= MaxAnchorShift * MaxAnchorShift)
+                    if (Finite(moved) && (moved - point).sqrMagnitude <= MaxAnchorShift * MaxAnchorShift)
                     {
                         point = moved;
                     }
                 }
             }
 
-            if (!Fin(point))
+            if (!Finite(point))
             {
                 return;
             }

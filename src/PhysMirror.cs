@@ -130,9 +130,8 @@ namespace SelmeNia
                 { Add(stale[i], 0, 0f, 0f, 0f); sent.Remove(stale[i]); }
             }
             if (outIds.Count == 0) return;
-            byte[] fl = outFlags.ToArray();
             PhotonNetwork.RaiseEvent(EventCode,
-                new object[] { outIds.ToArray(), fl, outVals.ToArray() },
+                new object[] { outIds.ToArray(), outFlags.ToArray(), outVals.ToArray() },
                 new RaiseEventOptions { Receivers = ReceiverGroup.Others },
                 SendOptions.SendReliable);
             if (!announced && Plugin.VerboseLogging.Value)

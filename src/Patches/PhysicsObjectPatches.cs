@@ -58,7 +58,7 @@ namespace SelmeNia.Patches
             var a = SimManager.activeRead;
             // The body and its transform are both checked, because the game may move a held object
             // through either one.
-            return (a != null && a.localGrab && a.rb != null) && (c == (Component)a.rb || c == (Component)a.rb.transform);
+            return (a != null && a.localGrab && a.rb != null) && (c == a.rb || c == a.rb.transform);
         }
 
         /// <summary>
@@ -332,10 +332,10 @@ namespace SelmeNia.Patches
     [HarmonyPatch(typeof(PhysGrabHinge), "Update")]
     static class DeadHingeDiagPatch
     {
-        static readonly System.Collections.Generic.Dictionary<PhysGrabHinge, float> since =
-            new System.Collections.Generic.Dictionary<PhysGrabHinge, float>();
-        static readonly System.Collections.Generic.HashSet<PhysGrabHinge> reported =
-            new System.Collections.Generic.HashSet<PhysGrabHinge>();
+        static readonly Dictionary<PhysGrabHinge, float> since =
+            new Dictionary<PhysGrabHinge, float>();
+        static readonly HashSet<PhysGrabHinge> reported =
+            new HashSet<PhysGrabHinge>();
 
         static AccessTools.FieldRef<PhysGrabHinge, bool>     hingeDead;
         static AccessTools.FieldRef<PhysGrabObject, bool>    pgoDead;
